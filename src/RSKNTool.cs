@@ -1,12 +1,35 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace TetoCommandoSkin
 {
     // ------------------------------------------------------------- math ---
+
+    public struct V3
+    {
+        public double x, y, z;
+
+        public V3(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+
+        public double Length => Math.Sqrt(Dot(this, this));
+        public V3 Normalized => this / Length;
+
+        public static double Dot(V3 a, V3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public static V3 Cross(V3 a, V3 b) => new V3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+
+        public static V3 operator +(V3 a, V3 b) => new V3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static V3 operator -(V3 a, V3 b) => new V3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static V3 operator *(V3 a, double s) => new V3(a.x * s, a.y * s, a.z * s);
+        public static V3 operator /(V3 a, double s) => new V3(a.x / s, a.y / s, a.z / s);
+
+        // Invariant culture, so that logs and OBJ comments read the same everywhere.
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.####}, {1:0.####}, {2:0.####})", x, y, z);
+    }
 
     public struct M3
     {
@@ -219,5 +242,230 @@ namespace TetoCommandoSkin
         public float[][] Weights;
         public Dictionary<string, int> RoleToTarget;
         public List<string> Log = new List<string>();
+    }
+
+    public static class Retargeter
+    {
+        public static readonly string[] Roles =
+        {
+            "pelvis", "spine", "chest", "neck", "head",
+            "upperarm.l", "forearm.l", "hand.l", "upperarm.r", "forearm.r", "hand.r",
+            "thigh.l", "calf.l", "foot.l", "thigh.r", "calf.r", "foot.r"
+        };
+
+        // Each bone is aimed at the next paired bone of its chain.
+        private static readonly string[][] Chains =
+        {
+            new[] { "pelvis", "spine", "chest", "neck", "head" },
+            new[] { "upperarm.l", "forearm.l", "hand.l" }, new[] { "upperarm.r", "forearm.r", "hand.r" },
+            new[] { "thigh.l", "calf.l", "foot.l" }, new[] { "thigh.r", "calf.r", "foot.r" }
+        };
+
+        public class Options
+        {
+            public double ScaleMultiplier = 1;
+            // Fractions of the target's height.
+            public double ShoulderLower, HeadRaise;
+        }
+
+        public static Dictionary<string, int> FindRoles(List<TargetBone> tgt, Dictionary<string, int> guesses,
+            Dictionary<string, string> overrides, List<string> log)
+        {
+            foreach (var kv in overrides)
+                if (!Roles.Contains(kv.Key)) log.Add($"override {kv.Key}={kv.Value} ignored: {kv.Key} is not a role");
+                else if (tgt.All(b => b.Name != kv.Value)) log.Add($"override {kv.Key}={kv.Value} ignored: no bone named {kv.Value}");
+
+            var found = new Dictionary<string, int>();
+            foreach (var role in Roles)
+            {
+                string from;
+                int ix;
+                if (overrides.TryGetValue(role, out var name) && (ix = tgt.FindIndex(b => b.Name == name)) >= 0) from = "override";
+                else if (guesses.TryGetValue(role, out ix)) from = "ChildLocator";
+                else if ((ix = NameMatch(tgt, role)) >= 0) from = "name";
+                else { log.Add($"{role}: none found"); continue; }
+                found[role] = ix;
+                log.Add($"{role}: {tgt[ix].Name} ({from})");
+            }
+            return found;
+        }
+
+        // The bone whose name holds the role's, on the same side; skinned bones first, then exact names.
+        private static int NameMatch(List<TargetBone> tgt, string role)
+        {
+            var want = SplitName(role);
+            return Enumerable.Range(0, tgt.Count)
+                .Select(i => (i, name: SplitName(tgt[i].Name)))
+                .Where(c => c.name.side == want.side && c.name.core.Contains(want.core))
+                .OrderByDescending(c => tgt[c.i].Skinned).ThenByDescending(c => c.name.core == want.core).ThenBy(c => c.i)
+                .Select(c => c.i).DefaultIfEmpty(-1).First();
+        }
+
+        // Lower-cased with separators dropped; the side comes from an l/r word or from left/right.
+        private static (string core, char side) SplitName(string name)
+        {
+            var core = new StringBuilder();
+            var side = ' ';
+            foreach (var word in Regex.Split(name.ToLowerInvariant(), "[^a-z0-9]+"))
+            {
+                if (word == "l" || word == "r") { side = word[0]; continue; }
+                var w = word;
+                if (w.Contains("left")) { side = 'l'; w = w.Replace("left", ""); }
+                if (w.Contains("right")) { side = 'r'; w = w.Replace("right", ""); }
+                core.Append(w);
+            }
+            return (core.ToString(), side);
+        }
+
+        public static RetargetResult Fit(SourceModel src, List<TargetBone> tgt, Dictionary<string, int> roles, Options options)
+        {
+            var res = new RetargetResult { RoleToTarget = new Dictionary<string, int>() };
+            var pair = new Dictionary<string, int>();   // role -> source bone
+            for (int i = 0; i < src.Bones.Count; i++)
+            {
+                var role = src.Bones[i].Role;
+                if (string.IsNullOrEmpty(role) || pair.ContainsKey(role)) continue;
+                if (!roles.ContainsKey(role)) { res.Log.Add($"source role {role} ({src.Bones[i].Name}) left unpaired"); continue; }
+                pair[role] = i;
+                res.RoleToTarget[role] = roles[role];
+            }
+            foreach (var role in new[] { "pelvis", "head" })
+                if (!pair.ContainsKey(role)) throw new InvalidOperationException($"no {role} pair between the model and the skeleton");
+
+            // tgt is the game's real bind pose: the shoulder and head settings move a copy.
+            var tp = tgt.Select(b => b.Pos).ToArray();
+            V3 S(string role) => src.Bones[pair[role]].Head;
+            V3 T(string role) => tp[roles[role]];
+            V3 Ground(Func<string, V3> at)
+            {
+                var feet = new[] { "foot.l", "foot.r" }.Where(pair.ContainsKey).ToList();
+                return feet.Count == 0 ? at("pelvis") : feet.Select(at).Aggregate((a, b) => a + b) / feet.Count;
+            }
+            V3 groundS = Ground(S), groundT = Ground(T);
+            double hs = (S("head") - groundS).Length, ht = (T("head") - groundT).Length, s = ht / hs;
+            res.Log.Add($"source height {hs:0.###}, target height {ht:0.###}, scale {s:0.####}");
+
+            var upS = (S("head") - S("pelvis")).Normalized;
+            var upT = (T("head") - T("pelvis")).Normalized;
+            void Move(string[] from, V3 by)
+            {
+                var roots = from.Where(roles.ContainsKey).Select(r => roles[r]).ToList();
+                for (int i = 0; i < tp.Length; i++)
+                    for (int a = i; a >= 0; a = tgt[a].Parent)
+                        if (roots.Contains(a)) { tp[i] += by; break; }
+            }
+            Move(new[] { "upperarm.l", "upperarm.r" }, upT * (-options.ShoulderLower * ht));
+            Move(new[] { "neck", "head" }, upT * (options.HeadRaise * ht));
+
+            // G turns the source's frame (up, right to left) onto the target's.
+            M3 Frame(V3 up, V3 across)
+            {
+                var left = (across - up * V3.Dot(across, up)).Normalized;
+                return M3.FromCols(left, up, V3.Cross(left, up));
+            }
+            var sides = new[] { "upperarm", "hand", "thigh" }.FirstOrDefault(b => pair.ContainsKey(b + ".l") && pair.ContainsKey(b + ".r"));
+            var g = sides == null ? M3.FromTo(upS, upT)
+                : Frame(upT, T(sides + ".l") - T(sides + ".r")) * Frame(upS, S(sides + ".l") - S(sides + ".r")).Transposed;
+
+            var linear = new Dictionary<string, M3>();
+            foreach (var chain in Chains)
+            {
+                var paired = chain.Where(pair.ContainsKey).ToList();
+                for (int k = 0; k + 1 < paired.Count; k++)
+                {
+                    var ds = g * (S(paired[k + 1]) - S(paired[k]));
+                    var dt = T(paired[k + 1]) - T(paired[k]);
+                    linear[paired[k]] = M3.AxisScale(dt, dt.Length / (s * ds.Length)) * (M3.FromTo(ds, dt) * g * s);
+                }
+            }
+
+            bool Paired(int b) => pair.TryGetValue(src.Bones[b].Role ?? "", out var pb) && pb == b;
+            int PairedAncestor(int b)
+            {
+                while (b >= 0 && !Paired(b)) b = src.Bones[b].Parent;
+                return b;
+            }
+            M3 ParentLinear(int b)
+            {
+                for (int a = PairedAncestor(src.Bones[b].Parent); a >= 0; a = PairedAncestor(src.Bones[a].Parent))
+                    if (linear.TryGetValue(src.Bones[a].Role, out var l)) return l;
+                return g * s;
+            }
+            var affine = new Affine[src.Bones.Count];
+            foreach (var kv in pair)
+            {
+                var l = linear.TryGetValue(kv.Key, out var own) ? own : ParentLinear(kv.Value);
+                affine[kv.Value] = new Affine { L = l, t = T(kv.Key) - l * S(kv.Key) };
+            }
+
+            // Each source bone moves with, and weights, its nearest paired self-or-ancestor (the
+            // pelvis where there is none), whose target gives way to its nearest skinned ancestor.
+            int SkinnedUp(int t)
+            {
+                while (t >= 0 && !tgt[t].Skinned) t = tgt[t].Parent;
+                return t;
+            }
+            var owner = Enumerable.Range(0, src.Bones.Count).Select(PairedAncestor).Select(a => a >= 0 ? a : pair["pelvis"]).ToArray();
+            var skin = owner.Select(b => SkinnedUp(roles[src.Bones[b].Role])).ToArray();
+            int pelvis = pair["pelvis"];
+
+            int nv = src.Positions.Length;
+            res.Positions = new V3[nv];
+            res.Normals = new V3[nv];
+            res.BoneIndices = new int[nv][];
+            res.Weights = new float[nv][];
+            for (int v = 0; v < nv; v++)
+            {
+                V3 p = new V3(), n = new V3();
+                double total = 0;
+                var perTarget = new Dictionary<int, double>();
+                for (int k = 0; k < 4; k++)
+                {
+                    double w = src.Weights[v][k];
+                    int b = src.WeightBones[v][k];
+                    if (w <= 0 || b < 0 || b >= owner.Length) continue;
+                    var a = affine[owner[b]];
+                    p += a.Point(src.Positions[v]) * w;
+                    n += a.L * src.Normals[v] * w;
+                    total += w;
+                    if (skin[b] >= 0) perTarget[skin[b]] = (perTarget.TryGetValue(skin[b], out var sum) ? sum : 0) + w;
+                }
+                if (total <= 0)
+                {
+                    p = affine[pelvis].Point(src.Positions[v]);
+                    n = affine[pelvis].L * src.Normals[v];
+                    total = 1;
+                }
+                res.Positions[v] = groundT + (p / total - groundT) * options.ScaleMultiplier;
+                res.Normals[v] = n.Normalized;
+
+                var top = perTarget.OrderByDescending(e => e.Value).Take(4).ToList();
+                if (top.Count == 0) top.Add(new KeyValuePair<int, double>(skin[pelvis], 1));
+                double kept = top.Sum(e => e.Value);
+                res.BoneIndices[v] = new int[4];
+                res.Weights[v] = new float[4];
+                for (int k = 0; k < top.Count; k++)
+                {
+                    res.BoneIndices[v][k] = top[k].Key;
+                    res.Weights[v][k] = (float)(top[k].Value / kept);
+                }
+            }
+            return res;
+        }
+
+        // Unity's front face: cross(b - a, c - a) points along the normal.
+        public static bool NeedsWindingFlip(SourceModel src, List<TargetBone> tgt, Dictionary<string, int> roles, RetargetResult res)
+        {
+            int against = 0, along = 0;
+            var p = res.Positions;
+            var ix = src.Indices;
+            for (int i = 0; i + 2 < ix.Length; i += 3)
+            {
+                var face = V3.Cross(p[ix[i + 1]] - p[ix[i]], p[ix[i + 2]] - p[ix[i]]);
+                if (V3.Dot(face, res.Normals[ix[i]] + res.Normals[ix[i + 1]] + res.Normals[ix[i + 2]]) < 0) against++;
+                else along++;
+            }
+            return against > along;
+        }
     }
 }
