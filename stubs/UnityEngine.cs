@@ -48,8 +48,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
-        public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
-
         public Component GetComponentInChildren(Type type, bool includeInactive) => InChildren(type).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren(typeof(T)).Cast<T>().ToArray();
@@ -247,6 +245,7 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     }
 
     public struct Vector4
