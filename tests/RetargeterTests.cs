@@ -99,16 +99,16 @@ namespace Tests
         [Fact]
         public void FindRolesPrefersOverrideThenChildLocatorThenName()
         {
-            var tgt = new[] { "Root", "Hand_L", "Hand_R", "hand.r.001", "HandLeft_Gun", "Pelvis", "Bip Head" }
-                .Select(n => new TargetBone { Name = n, Parent = -1, Skinned = n != "HandLeft_Gun" }).ToList();
+            var tgt = new[] { "Root", "Left Hand", "hand.r.001", "Hand_L.001", "Hand_R", "Pelvis", "Bip Head" }
+                .Select(n => new TargetBone { Name = n, Parent = -1, Skinned = n != "Left Hand" }).ToList();
             var log = new List<string>();
             var roles = Retargeter.FindRoles(tgt, new Dictionary<string, int> { ["pelvis"] = 0, ["head"] = 0 },
                 new Dictionary<string, string> { ["head"] = "Bip Head" }, log);
 
             Assert.Equal(6, roles["head"]);
             Assert.Equal(0, roles["pelvis"]);
-            Assert.Equal(1, roles["hand.l"]);
-            Assert.Equal(2, roles["hand.r"]);
+            Assert.Equal(3, roles["hand.l"]);
+            Assert.Equal(4, roles["hand.r"]);
             Assert.False(roles.ContainsKey("neck"));
             Assert.Contains(log, l => l.StartsWith("neck") && l.Contains("none"));
         }
@@ -130,7 +130,11 @@ namespace Tests
         [Fact]
         public void FitPutsSourceJointsOnTargetJoints()
         {
-            var res = Retargeter.Fit(Source(), Target(), AllRoles(), new Retargeter.Options());
+            // A joint weighted to the bone before it in its chain lands there through that bone's turn and stretch.
+            var src = Source();
+            foreach (var role in new[] { "spine", "chest", "neck", "head", "forearm.l", "hand.l", "forearm.r", "hand.r", "calf.l", "foot.l", "calf.r", "foot.r" })
+                src.WeightBones[IndexOf(role)][0] = IndexOf(Joints[IndexOf(role)].parent);
+            var res = Retargeter.Fit(src, Target(), AllRoles(), new Retargeter.Options());
             for (int i = 0; i < Joints.Length; i++) Near(Joints[i].tgt, res.Positions[i]);
             Assert.Equal(AllRoles(), res.RoleToTarget);
         }
