@@ -128,7 +128,7 @@ namespace TetoCommandoSkin
                 {
                     var grown = Array.CreateInstance(skinDefType, index + 1);
                     Array.Copy(current, grown, current.Length);
-                    var basePrefab = current.Length > 0 ? current.GetValue(0) as UnityEngine.Object : null;
+                    var baseSkin = current.Length > 0 ? current.GetValue(0) as UnityEngine.Object : null;
                     for (int i = current.Length; i < index; i++)
                     {
                         // Each filler is a copy of the gameplay skin at the same position, with
@@ -139,12 +139,12 @@ namespace TetoCommandoSkin
                         // base and take its rootObject. This makes them act on the display model
                         // rather than the gameplay body. If its rootObject is null, the display
                         // model's own object is used.
-                        if (basePrefab)
+                        if (baseSkin)
                         {
                             var bases = Array.CreateInstance(skinDefType, 1);
-                            bases.SetValue(basePrefab, 0);
+                            bases.SetValue(baseSkin, 0);
                             Set(filler, "baseSkins", bases);
-                            Set(filler, "rootObject", Get(basePrefab, "rootObject") ?? model.gameObject);
+                            Set(filler, "rootObject", Get(baseSkin, "rootObject") ?? model.gameObject);
                         }
                         grown.SetValue(filler, i);
                     }
@@ -198,12 +198,12 @@ namespace TetoCommandoSkin
                 newInfos.SetValue(r, i);
             }
 
-            var raType = FindType("RoR2.SkinDefParams+MeshReplacement");
-            var ra = Activator.CreateInstance(raType);
-            Set(ra, "renderer", smr);
-            Set(ra, "mesh", mesh);
-            var raArray = Array.CreateInstance(raType, 1);
-            raArray.SetValue(ra, 0);
+            var meshReplacementType = FindType("RoR2.SkinDefParams+MeshReplacement");
+            var meshReplacement = Activator.CreateInstance(meshReplacementType);
+            Set(meshReplacement, "renderer", smr);
+            Set(meshReplacement, "mesh", mesh);
+            var meshReplacements = Array.CreateInstance(meshReplacementType, 1);
+            meshReplacements.SetValue(meshReplacement, 0);
 
             var skinDefType = FindType("RoR2.SkinDef");
             var ctrl = model.GetComponent(FindType("RoR2.ModelSkinController"));
@@ -221,7 +221,7 @@ namespace TetoCommandoSkin
             Set(info, "RootObject", model.gameObject);
             Set(info, "BaseSkins", baseSkins);
             Set(info, "RendererInfos", newInfos);
-            Set(info, "MeshReplacements", raArray);
+            Set(info, "MeshReplacements", meshReplacements);
 
             // The first non-trivial parameter list is looked up by exact signature, so a changed
             // R2API signature makes GetMethod return null and this line throw.
