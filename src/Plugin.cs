@@ -296,7 +296,7 @@ namespace TetoCommandoSkin
                 Logger.LogInfo("Commando skinned bones (name <- parent @ bind position):\n" + string.Join("\n",
                     tgt.Where(b => b.Skinned).Select(b => $"  {b.Name} <- {(b.Parent >= 0 ? tgt[b.Parent].Name : "-")} @ {b.Pos}")));
 
-            var index = new Dictionary<string, int>();
+            var guesses = new Dictionary<string, int>();
             var locatorType = FindType("ChildLocator");
             var locator = locatorType != null ? model.GetComponent(locatorType) : null;
             if (locator)
@@ -316,7 +316,7 @@ namespace TetoCommandoSkin
                          })
                 {
                     var t = find?.Invoke(locator, new object[] { kv.Value }) as Transform;
-                    if (t && childIndex.TryGetValue(t, out int i)) index[kv.Key] = i;
+                    if (t && childIndex.TryGetValue(t, out int i)) guesses[kv.Key] = i;
                 }
             }
             var overrides = new Dictionary<string, string>();
@@ -328,7 +328,7 @@ namespace TetoCommandoSkin
                 if (parts.Length == 2) overrides[parts[0].Trim()] = parts[1].Trim();
             }
             var log = new List<string>();
-            var roleIx = Retargeter.FindRoles(tgt, index, overrides, log);
+            var roleIx = Retargeter.FindRoles(tgt, guesses, overrides, log);
             SourceModel src;
             using (var fs = File.OpenRead(Path.Combine(dir, "TetoSkin.rskn")))
                 src = SourceModel.Read(fs);
@@ -359,10 +359,10 @@ namespace TetoCommandoSkin
             for (int v = 0; v < n; v++)
                 weights[v] = new BoneWeight
                 {
-                    boneIndex0 = P(v, 0), weight0 = res.Weights[v][0],
-                    boneIndex1 = P(v, 1), weight1 = res.Weights[v][1],
-                    boneIndex2 = P(v, 2), weight2 = res.Weights[v][2],
-                    boneIndex3 = P(v, 3), weight3 = res.Weights[v][3]
+                    boneIndex0 = Slot(v, 0), weight0 = res.Weights[v][0],
+                    boneIndex1 = Slot(v, 1), weight1 = res.Weights[v][1],
+                    boneIndex2 = Slot(v, 2), weight2 = res.Weights[v][2],
+                    boneIndex3 = Slot(v, 3), weight3 = res.Weights[v][3]
                 };
             mesh.boneWeights = weights;
             mesh.bindposes = bindposes;
@@ -376,7 +376,7 @@ namespace TetoCommandoSkin
             // influence with zero weight maps to slot 0, so it needs no entry in boneSlot. A
             // positive weight on a transform that is not in smr.bones would throw
             // KeyNotFoundException here, so the fitter must only weight skinned targets.
-            int P(int vertex, int k) => res.Weights[vertex][k] > 0 ? boneSlot[res.BoneIndices[vertex][k]] : 0;
+            int Slot(int vertex, int k) => res.Weights[vertex][k] > 0 ? boneSlot[res.BoneIndices[vertex][k]] : 0;
         }
 
         static void Subscribe(string typeName, string member, Action handler)
