@@ -69,8 +69,7 @@ namespace TetoCommandoSkin
             material = MakeMaterial(model, smr);
             icon = LoadIcon();
 
-            var languageApi = FindType("R2API.LanguageAPI");
-            languageApi.GetMethod("Add", new[] { typeof(string), typeof(string) })
+            FindType("R2API.LanguageAPI").GetMethod("Add", new[] { typeof(string), typeof(string) })
                 .Invoke(null, new object[] { NameToken, "Kasane Teto" });
 
             bodySkin = CreateSkinDef(model, smr, mesh, "skinCommandoTeto");
@@ -103,7 +102,7 @@ namespace TetoCommandoSkin
                 int index = Array.IndexOf(skins, bodySkin);
                 if (index < 0) { Logger.LogWarning("Our skin is no longer in Commando's skin list."); return; }
 
-                var ctrl = (Component)model.GetComponent(skinCtrlType) ?? model.gameObject.AddComponent(skinCtrlType);
+                var ctrl = model.GetComponent(skinCtrlType) ?? model.gameObject.AddComponent(skinCtrlType);
                 // A controller added just now, or one with no skins, starts from an empty array.
                 var current = Get(ctrl, "skins") as Array ?? Array.CreateInstance(skinDefType, 0);
                 // The display skin is built only once and then reused on later calls.
@@ -284,7 +283,7 @@ namespace TetoCommandoSkin
                 // world position moved into the renderer's local space. Both end up in the same
                 // mesh space.
                 if (boneSlot.TryGetValue(i, out int slot))
-                    { var b = bindposes[slot].inverse; p = b.GetColumn(3); }
+                    p = bindposes[slot].inverse.GetColumn(3);
                 else
                     p = toMesh.MultiplyPoint3x4(t.position);
                 // Parent is -1 for the root, or for a parent that lies outside the model
